@@ -79,6 +79,11 @@ namespace LibUSB_Dll
             ThreadReadBuffer = new byte[CountReadByte];  //Буфер размером в количество принимаемых байт за 1 прием.
             ThreadReadBuffer1 = new byte[CountReadByte];  //Буфер размером в количество принимаемых байт за 1 прием.
             ThreadBuffer = new byte[SizeThreadBuffer];   //Глобальный буфер для принятых данных.
+            MyBuffer = new byte[SizeThreadBuffer];
+            MyBuffer1 = new byte[SizeThreadBuffer];
+            MyBufferReturn = new byte[SizeThreadBuffer];
+            BytesRead = 0;
+            BytesRead1 = 0;
     
             ThreadTimeout = timeout;
             CountByte = CountReadByte;
@@ -91,7 +96,7 @@ namespace LibUSB_Dll
         }
         /// <summary>
         /// Only ThreadBuffer is reallocated here. MyBuffer, MyBuffer1 and MyBufferReturn pick up
-        /// the new size at the next MyDataReceived call.
+        /// the new size at the next StartThreadRead or MyDataReceived call.
         /// </summary>
         public int SetSizeThreadBuffer
         {
@@ -118,7 +123,7 @@ namespace LibUSB_Dll
         public byte[] GetThreadReadBuffer
         {
             get { 
-                    return ThreadBuffer; 
+                    return enableBuffer1 ? MyBuffer : MyBuffer1; 
                 }
         }
 
@@ -844,8 +849,8 @@ namespace LibUSB_Dll
                if (enableBuffer1)  //если 1 буфер включен, то пишем в него, иначе во второй
                {
                     activBuffer1 = true;
-                    // MyBuffer and MyBuffer1 must already exist, and they are allocated only in
-                    // MyDataReceived. Each holds SizeThreadBuffer bytes, so the caller must drain
+                    // MyBuffer and MyBuffer1 are allocated in StartThreadRead. Each holds
+                    // SizeThreadBuffer bytes, so the caller must drain
                     // before BytesRead plus one read exceeds that size, or BlockCopy throws.
                     Buffer.BlockCopy(ThreadReadBuffer, 0, MyBuffer, BytesRead, ThreadbytesRead);
                    BytesRead += ThreadbytesRead;

@@ -288,4 +288,32 @@ public class LibUSB_DeviceTests : IDisposable
         Assert.Equal(0, usb.GetThreadBytesRead);
         AssertReadsBack(late);
     }
+
+    [Fact]
+    public void ReadsOnABackgroundThread()
+    {
+        Attach("Dev", 0x1234, 0x5678);
+        Assert.True(usb.OpenDevice("Dev"));
+
+        usb.SetSizeThreadBuffer = 1024;
+        usb.StartThreadRead(64, 100);
+        byte[] first = Block(10, 1), second = Block(100, 50);
+        Write(first);
+        Write(second);
+        WaitFor(() => usb.GetThreadBytesRead == 110);
+        Assert.Equal(first.Concat(second), usb.GetThreadReadBuffer.Take(110));
+
+        int length;
+        byte[] received = usb.GetMyBuffer1(out length);
+        Assert.Equal(110, length);
+        Assert.Equal(first.Concat(second), received.Take(length));
+
+        usb.StopThreadRead();
+        Thread.Sleep(300);
+        byte[] late = Block(5, 200);
+        Write(late);
+        Thread.Sleep(300);
+        Assert.Equal(0, usb.GetThreadBytesRead);
+        AssertReadsBack(late);
+    }
 }
