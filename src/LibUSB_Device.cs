@@ -51,7 +51,7 @@ namespace LibUSB_Dll
         /// Default is 1024 * 4096 = 4,194,304 bytes.
         /// </summary>
         private int SizeThreadBuffer = 1024 * 4096; //размер общего буфера
-        private int BytesAvailable; //количество принятых байт
+        private volatile int BytesAvailable; //количество принятых байт
         private bool StopThread; //остановка потока в функции TreadReadData.
         private bool readBufferAvailable = true; //запуск записи данных в глобальный буфер
         private bool activBuffer1 = true;        //флаг для 1-го буфера
@@ -884,7 +884,7 @@ namespace LibUSB_Dll
         /// <summary>
         /// Прием данных из устройства через событие OnRxEndPointData.
         /// </summary>
-        public void MyDataReceived()
+        public void MyDataReceived(bool OneBuffer = false)
         {
             // All three buffers take the current SizeThreadBuffer. A SetSizeThreadBuffer value
             // only reaches them if it is set before this call.
@@ -898,9 +898,13 @@ namespace LibUSB_Dll
             // Stale endpoint data is discarded before the handler is attached, so the first event
             // starts a fresh stream with the counters just zeroed.
             reader.Flush();
-            // This subscribes the two-buffer handler that GetMyBuffer1 drains. Events flow only
+            // By default this subscribes the two-buffer handler that GetMyBuffer1 drains, and with
+            // OneBuffer the single-buffer handler that GetMyBuffer drains. Events flow only
             // after MyDataReceivedEnabled is set to true.
-            reader.DataReceived += (OnRxEndPointData1); //Запуск чтения устройств - поток
+            if (OneBuffer)
+                reader.DataReceived += (OnRxEndPointData);
+            else
+                reader.DataReceived += (OnRxEndPointData1); //Запуск чтения устройств - поток
         }
 
         //! <summary>
@@ -953,6 +957,7 @@ namespace LibUSB_Dll
             // flushed, and the counters are zeroed last so no late event adds to them.
             reader.DataReceivedEnabled = false; //Остановка получения данных. (для StopReceiving ())
             reader.DataReceived -= OnRxEndPointData1;
+            reader.DataReceived -= OnRxEndPointData;
             reader.ReadFlush();
             BytesRead = 0;
             BytesRead1 = 0;

@@ -316,4 +316,33 @@ public class LibUSB_DeviceTests : IDisposable
         Assert.Equal(0, usb.GetThreadBytesRead);
         AssertReadsBack(late);
     }
+
+    [Fact]
+    public void DrainsTheSingleBuffer()
+    {
+        Attach("Dev", 0x1234, 0x5678);
+        Assert.True(usb.OpenDevice("Dev"));
+
+        usb.MyDataReceived(true);
+        usb.MyDataReceivedEnabled = true;
+        byte[] first = Block(10, 1), second = Block(30, 60);
+        Write(first);
+        Write(second);
+        WaitFor(() => usb.GetBytesAvailable == 40);
+
+        int length;
+        byte[] received = usb.GetMyBuffer(out length);
+        Assert.Equal(40, length);
+        Assert.Equal(first.Concat(second), received.Take(length));
+        Assert.Equal(0, usb.GetBytesAvailable);
+
+        // After the stop only the two-buffer handler subscribed next gets data.
+        usb.MyDataReceivedStop();
+        usb.MyDataReceived();
+        usb.MyDataReceivedEnabled = true;
+        Write(Block(5, 200));
+        WaitFor(() => usb.GetThreadBytesRead == 5);
+        Assert.Equal(0, usb.GetBytesAvailable);
+        usb.MyDataReceivedStop();
+    }
 }
