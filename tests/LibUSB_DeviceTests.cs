@@ -50,6 +50,21 @@ public class LibUSB_DeviceTests : IDisposable
         Assert.Equal(data.Length, written);
     }
 
+    // Writes two blocks on the main pair and returns them as one.
+    private byte[] WriteTwoBlocks(int firstLength, int secondLength)
+    {
+        byte[] first = Block(firstLength, 1), second = Block(secondLength, 100);
+        Write(first);
+        Write(second);
+        return first.Concat(second).ToArray();
+    }
+
+    private static void AssertDrained(byte[] sent, byte[] received, int length)
+    {
+        Assert.Equal(sent.Length, length);
+        Assert.Equal(sent, received.Take(length));
+    }
+
     // Reads one block back on the main pair, so the data was still waiting on the endpoint.
     private void AssertReadsBack(byte[] data)
     {
@@ -149,6 +164,16 @@ public class LibUSB_DeviceTests : IDisposable
         device.Detach();
         Assert.False(usb.StatusDevice(0x1234, 0x5678, true));
         AssertClosed();
+    }
+
+    // Data written after a stop stays on the endpoint.
+    private void AssertNoLongerReceived()
+    {
+        byte[] late = Block(5, 200);
+        Write(late);
+        Thread.Sleep(300);
+        Assert.Equal(0, usb.GetThreadBytesRead);
+        AssertReadsBack(late);
     }
 
     private void AssertClosed()
@@ -271,22 +296,15 @@ public class LibUSB_DeviceTests : IDisposable
         usb.SetMySizeBuff = 16;
         usb.MyReadThreadPriority = ThreadPriority.AboveNormal;
         usb.MyDataReceivedEnabled = true;
-        byte[] first = Block(10, 1), second = Block(40, 50);
-        Write(first);
-        Write(second);
-        WaitFor(() => usb.GetThreadBytesRead == 50);
+        byte[] sent = WriteTwoBlocks(10, 40);
+        WaitFor(() => usb.GetThreadBytesRead == sent.Length);
 
         int length;
         byte[] received = usb.GetMyBuffer1(out length);
-        Assert.Equal(50, length);
-        Assert.Equal(first.Concat(second), received.Take(length));
+        AssertDrained(sent, received, length);
 
         usb.MyDataReceivedStop();
-        byte[] late = Block(5, 200);
-        Write(late);
-        Thread.Sleep(200);
-        Assert.Equal(0, usb.GetThreadBytesRead);
-        AssertReadsBack(late);
+        AssertNoLongerReceived();
     }
 
     [Fact]
@@ -297,24 +315,17 @@ public class LibUSB_DeviceTests : IDisposable
 
         usb.SetSizeThreadBuffer = 1024;
         usb.StartThreadRead(64, 100);
-        byte[] first = Block(10, 1), second = Block(100, 50);
-        Write(first);
-        Write(second);
-        WaitFor(() => usb.GetThreadBytesRead == 110);
-        Assert.Equal(first.Concat(second), usb.GetThreadReadBuffer.Take(110));
+        byte[] sent = WriteTwoBlocks(10, 100);
+        WaitFor(() => usb.GetThreadBytesRead == sent.Length);
+        AssertDrained(sent, usb.GetThreadReadBuffer, sent.Length);
 
         int length;
         byte[] received = usb.GetMyBuffer1(out length);
-        Assert.Equal(110, length);
-        Assert.Equal(first.Concat(second), received.Take(length));
+        AssertDrained(sent, received, length);
 
         usb.StopThreadRead();
-        Thread.Sleep(300);
-        byte[] late = Block(5, 200);
-        Write(late);
-        Thread.Sleep(300);
-        Assert.Equal(0, usb.GetThreadBytesRead);
-        AssertReadsBack(late);
+        Thread.Sleep(300);  // the read under way ends within its timeout
+        AssertNoLongerReceived();
     }
 
     [Fact]
@@ -325,15 +336,12 @@ public class LibUSB_DeviceTests : IDisposable
 
         usb.MyDataReceived(true);
         usb.MyDataReceivedEnabled = true;
-        byte[] first = Block(10, 1), second = Block(30, 60);
-        Write(first);
-        Write(second);
-        WaitFor(() => usb.GetBytesAvailable == 40);
+        byte[] sent = WriteTwoBlocks(10, 30);
+        WaitFor(() => usb.GetBytesAvailable == sent.Length);
 
         int length;
         byte[] received = usb.GetMyBuffer(out length);
-        Assert.Equal(40, length);
-        Assert.Equal(first.Concat(second), received.Take(length));
+        AssertDrained(sent, received, length);
         Assert.Equal(0, usb.GetBytesAvailable);
 
         // After the stop only the two-buffer handler subscribed next gets data.
