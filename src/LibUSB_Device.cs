@@ -73,6 +73,11 @@ namespace LibUSB_Dll
         /// <param name="timeout">таймаут</param>
         public void StartThreadRead(int CountReadByte, int timeout)
         {
+            // A thread left from an earlier start is stopped and waited for first, so that two
+            // threads never read into the same buffers.
+            StopThread = true;
+            if (threadRead != null)
+                threadRead.Join();
             // Each blocking read lands here first and is then appended to MyBuffer or MyBuffer1.
             // The size must be at least CountReadByte, because the read asks for CountByte bytes
             // at offset 0.
@@ -92,6 +97,7 @@ namespace LibUSB_Dll
 
             threadRead = new System.Threading.Thread(TreadReadData);   
             threadRead.Priority = System.Threading.ThreadPriority.Highest;
+            threadRead.IsBackground = true;
             threadRead.Start();
         }
         /// <summary>
@@ -165,6 +171,7 @@ namespace LibUSB_Dll
             // instead of appending to MyBuffer, so MyBuffer stays still while it is copied. The
             // following spin waits out a handler call already in progress.
             readBufferAvailable = false;
+            Thread.MemoryBarrier();
             do { ;} while (!receiveComplete);
             Buffer.BlockCopy(MyBuffer, 0, MyBufferReturn, 0, BytesAvailable);
 
@@ -183,13 +190,14 @@ namespace LibUSB_Dll
         public byte[] GetMyBuffer1(out int dataLenght)
         {
             // Two-buffer drain for the OnRxEndPointData1 and TreadReadData paths. The flag is
-            // flipped before the wait, so new data already goes to the other buffer. The wait then
-            // lets any copy still running into this buffer finish before it is read out. Example:
-            // with BytesRead at 3000, dataLenght is 3000, bytes 0..2999 of the returned array are
-            // valid, and the next fill of MyBuffer starts at offset 0.
+            // flipped, with a full barrier, before the wait, so new data already goes to the other
+            // buffer. The wait then lets any copy still running into this buffer finish before it
+            // is read out. Example: with BytesRead at 3000, dataLenght is 3000, bytes 0..2999 of
+            // the returned array are valid, and the next fill of MyBuffer starts at offset 0.
             if (enableBuffer1)
             { //сначала пишем в первый буфер
                 enableBuffer1 = false; //включаем второй буфер
+                Thread.MemoryBarrier();
                 do { ;} while (!receiveComplete);
                 Buffer.BlockCopy(MyBuffer, 0, MyBufferReturn, 0, BytesRead);
                 dataLenght = BytesRead;  //обновляем данные в первом буфере после выгрузки их из него
@@ -198,6 +206,7 @@ namespace LibUSB_Dll
             else
             { //потом пишем во второй
                 enableBuffer1 = true; //включаем первый буфер
+                Thread.MemoryBarrier();
                 do { ;} while (!receiveComplete);
                 Buffer.BlockCopy(MyBuffer1, 0, MyBufferReturn, 0, BytesRead1);
                 dataLenght = BytesRead1; //обновляем данные во втором буфере после выгрузки их из него
@@ -561,6 +570,8 @@ namespace LibUSB_Dll
                     {
                         this.UsbFinder = new UsbDeviceFinder(this.InfoVIDDevice(MyDeviceNumber), this.InfoPIDDevice(MyDeviceNumber));
 
+                        // The old handle is released and closed before the device is opened again.
+                        CloseDevice();
                         // Open usb device. OpenUsbDevice() returns NULL if specified device not found.
                         this.Device = UsbDevice.OpenUsbDevice(this.UsbFinder);
 
@@ -605,6 +616,8 @@ namespace LibUSB_Dll
                     {
                         this.UsbFinder = new UsbDeviceFinder(this.InfoVIDDevice(MyDeviceNumber), this.InfoPIDDevice(MyDeviceNumber));
 
+                        // The old handle is released and closed before the device is opened again.
+                        CloseDevice();
                         // Open usb device. OpenUsbDevice() returns NULL if specified device not found.
                         this.Device = UsbDevice.OpenUsbDevice(this.UsbFinder);
 
@@ -846,6 +859,7 @@ namespace LibUSB_Dll
                // receiveComplete is false for the duration of the copy below. GetMyBuffer1 spins
                // on it so it never reads a buffer mid-append.
                receiveComplete = false;
+               Thread.MemoryBarrier();
                if (enableBuffer1)  //если 1 буфер включен, то пишем в него, иначе во второй
                {
                     activBuffer1 = true;
@@ -913,6 +927,7 @@ namespace LibUSB_Dll
         void OnRxEndPointData(object sender, EndpointDataEventArgs e)
         {
             receiveComplete = false;
+            Thread.MemoryBarrier();
             // MyBuffer1 is a staging area here. Each event appends to it, and the whole staged
             // block moves to MyBuffer only while no GetMyBuffer drain is running. Data that
             // arrives during a drain moves on the first event after it.
@@ -933,6 +948,7 @@ namespace LibUSB_Dll
         void OnRxEndPointData1(object sender, EndpointDataEventArgs e)
         {     
             receiveComplete = false;
+            Thread.MemoryBarrier();
 
             if (enableBuffer1)
             { //если включен первый буфер, то выгружаем его.
