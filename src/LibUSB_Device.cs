@@ -75,7 +75,7 @@ namespace LibUSB_Dll
         {
             // A thread left from an earlier start is stopped and waited for first, so that two
             // threads never read into the same buffers.
-            StopThread = true;
+            StopThreadRead();
             if (threadRead != null)
                 threadRead.Join();
             // Each blocking read lands here first and is then appended to MyBuffer or MyBuffer1.
